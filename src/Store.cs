@@ -589,6 +589,8 @@ namespace PrireLix
 			});
 			db.Audit("Restored policies", entries.Count + " paused locations imported.");
 		}
+		// Scheduling is available once the service is installed.
+		internal static bool Enabled() { return Installer.Status() != null; }
 		internal static int Probe(Entry e, Login global)
 		{
 			RunResult r=new RunResult(); Login login=e.Override??global;
