@@ -11,6 +11,9 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 export MONO_IOMAP=all
+# Windows' hosts: sc.exe and the desktop's opener on PATH, and the machine identity.
+export PATH="$here/bin:$PATH"
+python3 -c "import sys; sys.path.insert(0, '$here'); import registry; registry.machine_guid()"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:77
   if ! xdpyinfo -display :77 >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X77 ]; then
