@@ -14,7 +14,7 @@ namespace PrireLix {
    var asm = Assembly.LoadFrom(Path.Combine(AdapterDir, "WinSCPnet.dll"));
    dynamic options = Activator.CreateInstance(asm.GetType("WinSCP.SessionOptions", true));
    var uri = new Uri(entry.Folder);
-   options.Protocol = Enum.Parse(asm.GetType("WinSCP.Protocol", true),
+   options.Protocol = (dynamic)Enum.Parse(asm.GetType("WinSCP.Protocol", true),
     entry.Protocol == "SFTP" ? "Sftp" : "Ftp");
    options.HostName = uri.Host;
    // Falls back to 22 or 21 when the URI yields no port.

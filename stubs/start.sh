@@ -1,14 +1,15 @@
 #!/usr/bin/env bash
 # The start command on Linux: sets up the machine (stubs/setup.sh), builds if needed, lays out the
 # installed copy in run/ as the installer would (run/PrireLix/PrireLix.exe, data in
-# run/PrireLix/Data), registers the service through the sc stand-in exactly as Installer.Install
+# run/PrireLix/Data, the WinSCP adapter stand-in in run/PrireLix/WinSCP), registers the service through the sc stand-in exactly as Installer.Install
 # does, and opens the manager under that working directory. Start service in its header then
 # starts the service under mono-service.
 set -e
 top=$(cd "$(dirname "$0")/.." && pwd)
 build="$top/src/bin/Debug/net48"
 [ -f "$build/PrireLix.exe" ] || bash "$top/stubs/setup.sh" dotnet build "$top/PrireLix.slnx"
-mkdir -p "$top/run/PrireLix/Data"
+mkdir -p "$top/run/PrireLix/Data" "$top/run/PrireLix/WinSCP"
+cp "$top"/stubs/WinSCP/bin/Debug/net48/* "$top/run/PrireLix/WinSCP/"
 cd "$top/run"
 export MONO_IOMAP=all
 bash "$top/stubs/setup.sh" bash -c '

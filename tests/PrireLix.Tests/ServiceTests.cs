@@ -53,6 +53,13 @@ namespace PrireLix.Tests
         }
 
         [Fact]
+        public void RemoteLocationWithoutTheAdapterGivesItsOwnMessage()
+        {
+            var error = Assert.Throws<InvalidOperationException>(() => LaunchSupport.Probe(new Entry { Protocol = "FTP", Folder = "ftp://127.0.0.1:2121/backups" }, new Login { Account = "someone" }));
+            Assert.StartsWith("Install the WinSCP .NET automation pair in " + Path.Combine("PrireLix", "WinSCP"), error.Message);
+        }
+
+        [Fact]
         public void UpdateReplacesAnOlderInstalledCopyAndRestartsTheService()
         {
             // The same program marked one major version older: the AssemblyDef row's version
