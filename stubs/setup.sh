@@ -57,4 +57,23 @@ echo "SFTP: sftp://127.0.0.1:2222/home/$user/backups  host key ssh-ed25519 255 $
 echo "FTP:  ftp://127.0.0.1:2121/home/$user/backups"
 echo "Account: $user / $password"
 export PRIRELIX_SFTP_HOSTKEY="ssh-ed25519 255 ${fingerprint#SHA256:}" PRIRELIX_REMOTE_USER=$user PRIRELIX_REMOTE_PASSWORD=$password
+# A local CA that Mono trusts, and one certificate for localhost and the vendor's host names.
+pki=/etc/prirelix-pki
+if [ ! -f $pki/server.crt ]; then
+  mkdir -p $pki
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PrireLix local test CA" -keyout $pki/ca.key -out $pki/ca.crt 2>/dev/null
+  openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout $pki/server.key -out $pki/server.csr 2>/dev/null
+  printf 'subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:licensing.dradetec.example,DNS:licensing.dradetec.com\nextendedKeyUsage=serverAuth\n' > $pki/server.ext
+  openssl x509 -req -in $pki/server.csr -CA $pki/ca.crt -CAkey $pki/ca.key -CAcreateserial -days 3650 -extfile $pki/server.ext -out $pki/server.crt 2>/dev/null
+  cp $pki/ca.crt /usr/local/share/ca-certificates/prirelix-local-ca.crt
+  update-ca-certificates >/dev/null 2>&1
+fi
+# The S3 stand-in: bucket "backups" under /var/lib/prirelix-s3, listings paged three entries at a time.
+export PRIRELIX_S3_URL=https://localhost:9443 PRIRELIX_S3_ROOT=/var/lib/prirelix-s3 PRIRELIX_S3_ACCESS=PRIRELIXTESTKEY PRIRELIX_S3_SECRET=prirelix-test-secret
+mkdir -p $PRIRELIX_S3_ROOT/backups
+if ! pgrep -f "stubs/s3.py" >/dev/null; then
+  (setsid python3 "$here/s3.py" --root $PRIRELIX_S3_ROOT --port 9443 --cert $pki/server.crt --key $pki/server.key --access $PRIRELIX_S3_ACCESS --secret $PRIRELIX_S3_SECRET --page-size 3 >/dev/null 2>&1 &)
+  sleep 1
+fi
+echo "S3:   $PRIRELIX_S3_URL/backups/PREFIX/  region us-east-1  access key $PRIRELIX_S3_ACCESS  secret $PRIRELIX_S3_SECRET  (objects in $PRIRELIX_S3_ROOT/backups)"
 [ $# -gt 0 ] && exec "$@"
