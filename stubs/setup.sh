@@ -11,7 +11,7 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 export MONO_IOMAP=all
-# Windows' hosts: sc.exe and the desktop's opener on PATH, and the machine identity.
+# Windows' hosts: sc.exe on PATH, and the machine identity.
 export PATH="$here/bin:$PATH"
 python3 -c "import sys; sys.path.insert(0, '$here'); import registry; registry.machine_guid()"
 if [ -z "$DISPLAY" ]; then
@@ -76,4 +76,13 @@ if ! pgrep -f "stubs/s3.py" >/dev/null; then
   sleep 1
 fi
 echo "S3:   $PRIRELIX_S3_URL/backups/PREFIX/  region us-east-1  access key $PRIRELIX_S3_ACCESS  secret $PRIRELIX_S3_SECRET  (objects in $PRIRELIX_S3_ROOT/backups)"
+# The vendor's licence and version services: their host names point at this machine.
+grep -q "licensing.dradetec.example" /etc/hosts || echo "127.0.0.1 licensing.dradetec.example licensing.dradetec.com" >> /etc/hosts
+export PRIRELIX_LATEST_FILE=/etc/prirelix-pki/latest-version
+[ -f $PRIRELIX_LATEST_FILE ] || echo "1.0.0" > $PRIRELIX_LATEST_FILE
+if ! pgrep -f "stubs/vendor.py" >/dev/null; then
+  (setsid python3 "$here/vendor.py" --cert $pki/server.crt --key $pki/server.key --latest-file $PRIRELIX_LATEST_FILE >/dev/null 2>&1 &)
+  sleep 1
+fi
+echo "Vendor services: https://licensing.dradetec.example and https://licensing.dradetec.com (licences refused; latest version $(cat $PRIRELIX_LATEST_FILE), set in $PRIRELIX_LATEST_FILE)"
 [ $# -gt 0 ] && exec "$@"
