@@ -28,7 +28,7 @@ namespace PrireLix
             TextBox host = new TextBox { Text = original.HostKey };
             TextBox region = new TextBox { Text = original.Region ?? "" };
             CheckBox custom = Check("Use custom credentials", original.Override != null);
-            TextBox account = new TextBox(), password = new TextBox { UseSystemPasswordChar = true };
+            TextBox account = new TextBox { Text = original.Override == null ? "" : original.Override.Account }, password = new TextBox { UseSystemPasswordChar = true };
             Label hint = Ui.Label(""); hint.MaximumSize = new Size(440, 0);
             Label accountLabel = Ui.Label("Account name"), passwordLabel = Ui.Label("Password");
             Action update = () =>
@@ -89,7 +89,7 @@ namespace PrireLix
             timing();
             // When the Timing tab is hidden, its controls still exist and keep the original
             // values, so read preserves an entry's schedule.
-            tabs = new TabControl { Dock = DockStyle.Fill }; Controls.Add(tabs); Controls.Add(Ui.Banner(Text));
+            tabs = new TabControl { Dock = DockStyle.Fill }; Controls.Add(tabs); tabs.BringToFront();
             Tab("Settings");
             Row("Display name", name); Row("Storage type", protocol);
             Row("Folder path", Ui.Panel(folder, browse)); Row("Credential account", account); Row("Credential password", password);

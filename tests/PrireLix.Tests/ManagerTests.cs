@@ -41,6 +41,18 @@ namespace PrireLix.Tests
         }
 
         [Fact]
+        public void EditorOpensOnTheRequestedTabWithTheLocationsAccount()
+        {
+            Db.Save(Unreachable("Remote copies"));
+            using (var dialog = new EntryDialog(Db, Db.Read().Entries.Single(), Db.Read().Global, 1, false))
+            {
+                Assert.Equal("Edit backup", dialog.Text);
+                Assert.Equal(1, All<TabControl>(dialog).Single().SelectedIndex);
+                Assert.Contains(All<TextBox>(dialog), t => t.Text == "AKIDTEST");
+            }
+        }
+
+        [Fact]
         public void LicensingDialogShowsTheMachineId()
         {
             using (var dialog = new LicensingDialog(Db))
