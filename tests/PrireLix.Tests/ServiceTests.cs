@@ -44,7 +44,7 @@ namespace PrireLix.Tests
             var store = new Store(Path.GetFullPath(Store.Production));
             store.Save(TempStore.Unreachable("Remote copies")); store.Queue(store.Read().Entries.Single(), true);
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (DateTime.UtcNow < deadline && store.Read().Entries.Single().LastRun == 0) Thread.Sleep(100);
+            while (DateTime.UtcNow < deadline && !store.History().Any(h => h.Kind == "Run")) Thread.Sleep(100);
             var entry = store.Read().Entries.Single();
             Assert.StartsWith("Error: S3 GET failed", entry.Message);
             Assert.Contains(store.History(), h => h.Kind == "Run" && h.Action == "Manual preview" && h.Status == "Failed");
