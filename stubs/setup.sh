@@ -4,7 +4,7 @@
 # command given as arguments in that environment. Usage: bash stubs/setup.sh COMMAND [ARGS...]
 set -e
 here=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
-packages="mono-complete mono-4.0-service xvfb xauth openssh-server vsftpd openssl ca-certificates-mono python3"
+packages="mono-complete mono-4.0-service xvfb xauth openssh-server vsftpd openssl ca-certificates-mono python3 procps"
 missing=$(for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -qq
