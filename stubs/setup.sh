@@ -16,7 +16,7 @@ export PATH="$here/bin:$PATH"
 python3 -c "import sys; sys.path.insert(0, '$here'); import registry; registry.machine_guid()"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:77
-  if ! xdpyinfo -display :77 >/dev/null 2>&1 && [ ! -e /tmp/.X11-unix/X77 ]; then
+  if [ ! -e /tmp/.X11-unix/X77 ]; then
     (Xvfb :77 -screen 0 1400x900x24 >/dev/null 2>&1 &)
     sleep 1
   fi

@@ -72,10 +72,10 @@ namespace WinSCP
             {
                 var connection = new ConnectionInfo(options.HostName, options.PortNumber, options.UserName, new PasswordAuthenticationMethod(options.UserName, options.Password ?? "")) { Timeout = options.Timeout };
                 sftp = new SftpClient(connection) { OperationTimeout = Timeout };
-                string presented = null;
-                sftp.HostKeyReceived += (s, e) => { presented = e.HostKeyName + " " + e.FingerPrintSHA256; e.CanTrust = Matches(options.SshHostKeyFingerprint, e.HostKeyName, e.FingerPrintSHA256); };
+                string presented = null; bool refused = false;
+                sftp.HostKeyReceived += (s, e) => { presented = e.HostKeyName + " " + e.FingerPrintSHA256; e.CanTrust = Matches(options.SshHostKeyFingerprint, e.HostKeyName, e.FingerPrintSHA256); refused = !e.CanTrust; };
                 try { sftp.Connect(); }
-                catch (Exception) when (presented != null && !Matches(options.SshHostKeyFingerprint, presented.Split(' ')[0], presented.Split(' ')[1]))
+                catch (Exception) when (refused)
                 {
                     throw new SessionRemoteException("Host key does not match the configured fingerprint " + options.SshHostKeyFingerprint + ". The server presented " + presented + ".");
                 }
