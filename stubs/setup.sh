@@ -16,9 +16,11 @@ export PATH="$here/bin:$PATH"
 python3 -c "import sys; sys.path.insert(0, '$here'); import registry; registry.machine_guid()"
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:77
-  if [ ! -e /tmp/.X11-unix/X77 ]; then
-    (Xvfb :77 -screen 0 1400x900x24 >/dev/null 2>&1 &)
-    sleep 1
+  # A socket or lock left by an ended session is not a running server.
+  if ! pgrep -f "^Xvfb :77" >/dev/null; then
+    rm -f /tmp/.X77-lock /tmp/.X11-unix/X77
+    (setsid Xvfb :77 -screen 0 1400x900x24 >/dev/null 2>&1 &)
+    for i in $(seq 50); do [ -e /tmp/.X11-unix/X77 ] && break; sleep 0.2; done
   fi
   echo "Display: Xvfb on $DISPLAY"
 fi
