@@ -4,7 +4,7 @@
 // HKLM\SYSTEM\CurrentControlSet\Services\NAME to Mono's registry files; the files are read
 // directly, because Mono caches registry values per process. Start runs the key's ImagePath under
 // Debian's mono-service in the caller's working directory; the service is Running while the lock
-// file that mono-service writes names a live process; Stop sends SIGTERM, so OnStop runs.
+// file that mono-service writes names a live mono-service process; Stop sends SIGTERM, so OnStop runs.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -36,7 +36,7 @@ namespace System.ServiceProcess
             get
             {
                 int pid;
-                try { return int.TryParse(File.ReadAllText(Lock).Trim(), out pid) && pid > 0 && kill(pid, 0) == 0 ? pid : 0; }
+                try { return int.TryParse(File.ReadAllText(Lock).Trim(), out pid) && pid > 0 && File.ReadAllText("/proc/" + pid + "/cmdline").Contains("mono-service") ? pid : 0; }
                 catch (IOException) { return 0; }
             }
         }
