@@ -5,9 +5,10 @@ S3Files sends: ListObjectsV2 (prefix, delimiter, encoding-type=url, paging), HEA
 If-Match, each request's AWS Signature V4 checked against the configured key and secret.
 
 Usage: s3.py --root DIR --port N --cert CERT --key KEY --access ID --secret SECRET [--page-size N]"""
-import argparse, hashlib, hmac, os, ssl, time, urllib.parse
+import argparse, hashlib, hmac, os, time, urllib.parse
 from email.utils import formatdate
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from http.server import BaseHTTPRequestHandler
+from https_server import serve
 from xml.sax.saxutils import escape
 
 def aws_quote(value, safe='-_.~'):
@@ -138,12 +139,7 @@ def main():
     a.add_argument('--port', type=int, default=9443)
     a.add_argument('--page-size', type=int, default=1000)
     o = a.parse_args()
-    server = ThreadingHTTPServer(('127.0.0.1', o.port), Handler)
-    server.root, server.access, server.secret, server.page_size = o.root, o.access, o.secret, o.page_size
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(o.cert, o.key)
-    server.socket = context.wrap_socket(server.socket, server_side=True)
-    server.serve_forever()
+    serve(Handler, o.port, o.cert, o.key, root=o.root, access=o.access, secret=o.secret, page_size=o.page_size)
 
 if __name__ == '__main__':
     main()

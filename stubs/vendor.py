@@ -5,8 +5,9 @@ host names the program calls. The licence part always refuses: activate and refr
 written in the file given with --latest-file (read on every request). No key or licence is made.
 
 Usage: vendor.py --cert CERT --key KEY --latest-file FILE [--port 443]"""
-import argparse, ssl
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import argparse
+from http.server import BaseHTTPRequestHandler
+from https_server import serve
 
 class Handler(BaseHTTPRequestHandler):
     def answer(self, status, text):
@@ -40,12 +41,7 @@ def main():
         a.add_argument('--' + name, required=True)
     a.add_argument('--port', type=int, default=443)
     o = a.parse_args()
-    server = ThreadingHTTPServer(('127.0.0.1', o.port), Handler)
-    server.latest_file = o.latest_file
-    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(o.cert, o.key)
-    server.socket = context.wrap_socket(server.socket, server_side=True)
-    server.serve_forever()
+    serve(Handler, o.port, o.cert, o.key, latest_file=o.latest_file)
 
 if __name__ == '__main__':
     main()
