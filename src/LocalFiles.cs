@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -15,7 +14,7 @@ namespace PrireLix {
   /// meanwhile, and a junction, symbolic link or mount point on the way is refused.
   /// </summary>
   internal static class LocalFiles {
-    const uint ListDirectory = 0x1, ReadAttributes = 0x80, BackupSemantics = 0x02000000, OpenReparsePoint = 0x00200000, ReparsePoint = 0x400;
+    const uint ListDirectory = 0x1, Traverse = 0x20, ReadAttributes = 0x80, BackupSemantics = 0x02000000, OpenReparsePoint = 0x00200000, ReparsePoint = 0x400;
     [StructLayout(LayoutKind.Sequential)] struct AttributeTagInfo { internal uint Attributes, Tag; }
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern SafeFileHandle CreateFile(string name, uint access, FileShare share, IntPtr security, FileMode mode, uint flags, IntPtr template);
@@ -46,8 +45,9 @@ namespace PrireLix {
       return (info.Attributes & ReparsePoint) != 0 && !IsCloudTag(info.Tag);
     }
     /// <summary>
-    /// Opens the root, each parent and the folder itself, in that order, without delete sharing,
-    /// and hands work their paths (the folder last) while all of them are held.
+    /// Opens the root and each parent with traverse rights and the folder itself with list rights,
+    /// in that order, without delete sharing, and hands work their paths (the folder last) while
+    /// all of them are held.
     /// </summary>
     internal static void WithPinnedDirectories(string folder, Func<bool> stopping, Action<List<string>> work) {
       string root = Path.GetPathRoot(folder); var paths = new List<string> { root };
@@ -56,7 +56,7 @@ namespace PrireLix {
       try {
         foreach (var path in paths) {
           if (stopping()) throw new OperationCanceledException();
-          var handle = Open(path, ListDirectory | ReadAttributes, FileShare.Read | FileShare.Write); handles.Add(handle);
+          var handle = Open(path, (path == paths[paths.Count - 1] ? ListDirectory : Traverse) | ReadAttributes, FileShare.Read | FileShare.Write); handles.Add(handle);
           if (Redirects(handle)) throw new IOException("Junctions, symbolic links and mount points are not followed: " + path);
         }
         work(paths);
@@ -71,19 +71,22 @@ namespace PrireLix {
       }
     }
     /// <summary>
-    /// A set account is logged on for network access and impersonated for the whole scan; a
-    /// blank one leaves the service identity in place.
+    /// A set account is logged on and impersonated for the whole scan; a blank one leaves the
+    /// service identity in place.
     /// </summary>
-    static WindowsIdentity Logon(Login login) {
+    static WindowsIdentity Logon(Login login, string folder) {
       if (login == null || string.IsNullOrEmpty(login.Account)) return null;
       var parts = login.Account.Split(new[] { '\\' }, 2); SafeAccessTokenHandle token;
-      // LOGON32_LOGON_NEW_CREDENTIALS with LOGON32_PROVIDER_WINNT50: the account is used for
-      // remote shares, while local access keeps the caller's token.
-      if (!LogonUser(parts.Length == 2 ? parts[1] : parts[0], parts.Length == 2 ? parts[0] : ".", login.Password(), 9, 3, out token)) throw new Win32Exception(Marshal.GetLastWin32Error(), "Windows refused the stored account " + login.Account + ".");
+      // A UNC folder: LOGON32_LOGON_NEW_CREDENTIALS with LOGON32_PROVIDER_WINNT50, the account is
+      // used for the share only and may be one its server alone knows. A local folder:
+      // LOGON32_LOGON_NETWORK_CLEARTEXT with the default provider, which checks the password and
+      // applies to local access.
+      bool unc = folder.StartsWith(@"\\");
+      if (!LogonUser(parts.Length == 2 ? parts[1] : parts[0], parts.Length == 2 ? parts[0] : ".", login.Password(), unc ? 9 : 8, unc ? 3 : 0, out token)) throw new Win32Exception(Marshal.GetLastWin32Error(), "Windows refused the stored account " + login.Account + ".");
       using (token) return new WindowsIdentity(token.DangerousGetHandle());
     }
     internal static void Run(Entry entry, Login login, bool live, DateTime cutoff, RunResult result, Func<bool> stopping) {
-      using (var identity = Logon(login))
+      using (var identity = Logon(login, entry.Folder))
       using (identity == null ? null : identity.Impersonate())
         WithPinnedDirectories(entry.Folder, stopping, paths => {
           result.ResolvedFolder = FinalPath(entry.Folder);
