@@ -14,6 +14,11 @@ export MONO_IOMAP=all
 # Windows' hosts: sc.exe on PATH, and the machine identity.
 export PATH="$here/bin:$PATH"
 python3 -c "import sys; sys.path.insert(0, '$here'); import registry; registry.machine_guid()"
+# Windows has its DPAPI machine key from install; Mono makes its own on first use, and processes
+# that make it at once can hold different keys. Make it once, before anything runs.
+if [ -z "$(ls -A /usr/share/.mono/keypairs 2>/dev/null)" ]; then
+  echo "System.Security.Cryptography.ProtectedData.Protect(new byte[1], null, System.Security.Cryptography.DataProtectionScope.LocalMachine);" | csharp -r:System.Security >/dev/null
+fi
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:77
   # A socket or lock left by an ended session is not a running server.
