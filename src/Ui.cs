@@ -37,9 +37,15 @@ namespace PrireLix
             banner.Padding = new Padding(18, 0, 0, 0); banner.TextAlign = ContentAlignment.MiddleLeft; banner.BackColor = Canvas; banner.ForeColor = Deep;
             return banner;
         }
+        /// <summary>
+        /// One row of controls; the first takes the row's width left by the others.
+        /// </summary>
         internal static Panel Panel(params Control[] controls)
         {
-            FlowLayoutPanel panel = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
+            TableLayoutPanel panel = new TableLayoutPanel { AutoSize = true, ColumnCount = controls.Length, RowCount = 1, Margin = Padding.Empty };
+            panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            for (int i = 1; i < controls.Length; i++) panel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            controls[0].Anchor = AnchorStyles.Left | AnchorStyles.Right;
             panel.Controls.AddRange(controls);
             return panel;
         }
