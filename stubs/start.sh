@@ -11,7 +11,6 @@ build="$top/src/bin/Debug/net48"
 mkdir -p "$top/run/PrireLix/Data" "$top/run/PrireLix/WinSCP"
 cp "$top"/stubs/WinSCP/bin/Debug/net48/* "$top/run/PrireLix/WinSCP/"
 cd "$top/run"
-export MONO_IOMAP=all
 bash "$top/stubs/setup.sh" bash -c '
   if [ ! -f /etc/mono/registry/LocalMachine/system/currentcontrolset/services/prirelix/values.xml ]; then
     sc.exe create PrireLix binPath= "\"PrireLix/PrireLix.exe\" --service" start= demand obj= "NT AUTHORITY\\NetworkService" DisplayName= "PrireLix"
@@ -20,6 +19,7 @@ bash "$top/stubs/setup.sh" bash -c '
     sc.exe config PrireLix start= auto
     sc.exe description PrireLix "Daily backup retention and inventory for PrireLix."
   fi
+  # As the ServiceController stand-in: running while the lock names a mono-service process.
   pid=$(cat /tmp/scm-prirelix.lock 2>/dev/null || true)
-  if [ -z "$pid" ] || ! kill -0 "$pid" 2>/dev/null; then cp "'"$build"'"/*.exe PrireLix/; fi
+  if ! grep -qs mono-service "/proc/$pid/cmdline"; then cp "'"$build"'"/*.exe PrireLix/; fi
   exec mono "'"$build"'/PrireLix.exe" "$@"' start "$@"
