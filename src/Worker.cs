@@ -179,7 +179,7 @@ namespace PrireLix
                     startedAny = true;
                 }
             }
-            if (!stop()) MailReports.SendScheduled(store, completedScheduled, sendReport);
+            MailReports.SendScheduled(store, completedScheduled, sendReport);
             return startedAny;
         }
     }

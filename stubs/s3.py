@@ -87,7 +87,8 @@ class Handler(BaseHTTPRequestHandler):
         if q.get('list-type') != '2':
             return self.error(400, 'InvalidArgument', 'Only ListObjectsV2 is supported.')
         prefix, delimiter, encode = q.get('prefix', ''), q.get('delimiter', ''), q.get('encoding-type') == 'url'
-        enc = (lambda v: aws_quote(v, safe='-_.~/')) if encode else (lambda v: v)
+        # As S3 does, the listing writes a space as '+' (a literal '+' as %2B).
+        enc = (lambda v: urllib.parse.quote_plus(v, safe='-_.~/')) if encode else (lambda v: v)
         entries = {}
         for base, dirs, files in os.walk(folder):
             for name in files:

@@ -11,7 +11,7 @@ namespace PrireLix.Tests
     public class S3Tests : TempStore, IDisposable
     {
         static string Setting(string name) { return Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException("Run the tests through stubs/setup.sh: " + name + " is not set."); }
-        readonly string prefix = "s3-" + Guid.NewGuid().ToString("N"), folder;
+        readonly string prefix = "s3 " + Guid.NewGuid().ToString("N"), folder;
         readonly DateTime now = DateTime.UtcNow;
         const string Expired = "old copy é.bak";
 
