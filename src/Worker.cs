@@ -29,7 +29,7 @@ namespace PrireLix
             {
                 try { OnlineLicensing.Refresh(store, DateTime.UtcNow, false); }
                 catch (Exception ex) { store.Log("Licence refresh error: " + ex.GetType().Name); }
-                try { var now = DateTime.UtcNow; Tick(now, () => stop.WaitOne(0)); }
+                try { Tick(DateTime.UtcNow, () => stop.WaitOne(0)); }
                 catch (Exception ex) { store.Log("Worker error: " + ex.GetBaseException().Message); }
                 if (stop.WaitOne(interval)) break;
             }
@@ -134,10 +134,10 @@ namespace PrireLix
                         entry.Validate();
                         FolderProtection.Check(entry.Folder, current.ProtectedFolders);
                         // Cut-off instant; e.g. Days 30 on 1 March gives 30 January.
-                        var age = now.ToUniversalTime().AddDays(-entry.Days);
-                        if (entry.Protocol == "SFTP" || entry.Protocol == "FTP") RemoteFiles.Run(entry, entry.Override ?? current.Global, live, age, result, cancel);
-                        else if (entry.Protocol == "S3") S3Files.Run(entry, entry.Override ?? current.Global, live, age, result, cancel);
-                        else LocalFiles.Run(entry, entry.Override ?? current.Global, live, age, result, cancel);
+                        var cutoff = now.ToUniversalTime().AddDays(-entry.Days);
+                        if (entry.Protocol == "SFTP" || entry.Protocol == "FTP") RemoteFiles.Run(entry, entry.Override ?? current.Global, live, cutoff, result, cancel);
+                        else if (entry.Protocol == "S3") S3Files.Run(entry, entry.Override ?? current.Global, live, cutoff, result, cancel);
+                        else LocalFiles.Run(entry, entry.Override ?? current.Global, live, cutoff, result, cancel);
                         complete = true;
                     }
                     catch (OperationCanceledException) { result.Message = "Stopped during scan."; }
