@@ -76,7 +76,7 @@ namespace PrireLix {
         // bucket; weekly count is therefore an exact chronological number of
         // weeks with matching backups. A stale newest backup does not extend
         // or shift any historical week.
-        Protect(sorted, keep, e.Weekly, t => t.Date.Ticks / 864000000000L / 7); // Fixed UTC Monday-to-Sunday week bucket.
+        Protect(sorted, keep, e.Weekly, t => t.Date.Ticks / TimeSpan.TicksPerDay / 7); // Fixed UTC Monday-to-Sunday week bucket.
         Protect(sorted, keep, e.Monthly, t => checked(t.Year * 12 + t.Month));
         Protect(sorted, keep, e.Yearly, t => t.Year);
       }
