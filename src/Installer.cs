@@ -76,7 +76,7 @@ static class Installer {
    if(!string.Equals((path??"").Trim(),"\""+InstalledExe+"\" --service",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("The installed service uses a custom executable path. Update it using its original deployment method.");
    // This only decides whether rollback restarts the service. Any state but Stopped, including a
    // missing service, counts as running.
-   var previousStatus=Status();var wasRunning=previousStatus!=ServiceControllerStatus.Stopped||previousStatus==null;
+   var wasRunning=Status()!=ServiceControllerStatus.Stopped;
    ReplaceWorker(Assembly.GetExecutingAssembly().Location,InstalledExe,wasRunning,Stop,Start);
   }
  }

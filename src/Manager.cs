@@ -254,8 +254,8 @@ static DateTimePicker DateFilter(string label){return new DateTimePicker{ShowChe
   if(!force && data!=null && loaded==state && service==current && professional==Licence.Current(data).Pro && (when-lastRefresh).TotalSeconds<30)return;
   data=store.Read();history=store.History();service=current;professional=Licence.Current(data).Pro;
   edition.Text=(professional?"Professional":"Free")+"   ·   v"+typeof(Manager).Assembly.GetName().Version.ToString(3);
-  status.Text=service==null?"Service not installed":"Service   "+service;status.ForeColor=service==ServiceControllerStatus.Running&&service!=null?Ui.Deep:Color.Firebrick;
-  start.Visible=service==ServiceControllerStatus.Stopped&&service!=null;pauseAll.Text=data.Paused?"Resume all":"Pause all";if(data.Paused)status.Text+="   ·   All paused";
+  status.Text=service==null?"Service not installed":"Service   "+service;status.ForeColor=service==ServiceControllerStatus.Running?Ui.Deep:Color.Firebrick;
+  start.Visible=service==ServiceControllerStatus.Stopped;pauseAll.Text=data.Paused?"Resume all":"Pause all";if(data.Paused)status.Text+="   ·   All paused";
   RenderRows();
   loaded=state;lastRefresh=when;
  }
@@ -278,14 +278,14 @@ static DateTimePicker DateFilter(string label){return new DateTimePicker{ShowChe
  // message no longer matches, so nothing is granted. The grant uses the fresh copy.
  using(var l=store.Lease(e.Id,250)){var current=store.Read();var live=Store.Find(current,e.Id);if(live.Version!=e.Version || !FolderAccess.UsesServiceIdentity(live,current.Global))throw new InvalidOperationException("The entry or its credential changed. Refresh and try again.");FolderAccess.Grant(live);store.Audit("Folder permissions granted",live.Folder);}
  // A preview is queued when the service is running, so the new access gets exercised.
- var state=Installer.Status();if(state==ServiceControllerStatus.Running && state!=null)store.Queue(e,true);RefreshView(true);}
+ if(Installer.Status()==ServiceControllerStatus.Running)store.Queue(e,true);RefreshView(true);}
  void Remove(){var e=Selected();if(e==null)return;if(Ui.Confirm(this,"Remove this backup entry?",e.Name+" will no longer run. All backup files will be kept.","Remove entry"))
  {store.Delete(e);RefreshView(true);} }
  /// <summary>
  /// Throws instead of queuing when the service is stopped or not installed. Deletion runs need
  /// confirmation; previews do not.
  /// </summary>
- void Queue(bool previewOnly){var e=Selected();if(e==null)return;var state=Installer.Status();if(state!=ServiceControllerStatus.Running||state==null)throw new Exception("Start the Windows service before requesting a run.");
+ void Queue(bool previewOnly){var e=Selected();if(e==null)return;if(Installer.Status()!=ServiceControllerStatus.Running)throw new Exception("Start the Windows service before requesting a run.");
   if(!previewOnly && !Ui.Confirm(this,"Delete expired files now?",e.Folder+"\n\nRetain will rescan this location and permanently delete matching files older than "+e.Days+" days, subject to the saved safeguards. The result can differ from a previous preview. Subfolders are skipped.","Delete files"))return;
   store.Queue(e,previewOnly);RefreshView(true);}
  void Global(){using(var d=new CredentialDialog(store,data))if(d.ShowDialog(this)==DialogResult.OK)RefreshView(true);}
