@@ -24,7 +24,7 @@ namespace PrireLix {
     /// The range varies bits 12 to 15 of the base value, so all 16 variants must be accepted. For
     /// example, i=3 gives 0x9000301A.
     /// </summary>
-    static void CheckUpdateAndAccess(string temp,List<string> log){ Expect(Enumerable.Range(0,16).All(i=>LocalFiles.IsCloudTag((uint)0x9000001A|((uint)i<<12))) && !LocalFiles.IsCloudTag((uint)0xA000000C) && !LocalFiles.IsCloudTag((uint)0xA0000003) && !LocalFiles.IsCloudTag((uint)0x9000601B),"Cloud Files tags accepted; symbolic link, mount point and unknown tags rejected",log);
+    static void CheckUpdateAndAccess(string temp,List<string> log){ Expect(Enumerable.Range(0,16).All(i=>LocalFiles.IsCloudTag(0x9000001A|((uint)i<<12))) && !LocalFiles.IsCloudTag(0xA000000C) && !LocalFiles.IsCloudTag(0xA0000003) && !LocalFiles.IsCloudTag(0x9000601B),"Cloud Files tags accepted; symbolic link, mount point and unknown tags rejected",log);
       var installed=Path.Combine(temp,"installed.bin"); var next=Path.Combine(temp,"new.bin"); File.WriteAllText(installed,"old"); File.WriteAllText(next,"new"); int starts=0;
       // The first start throws. ReplaceWorker must then put back the old image, start it again
       // (starts==2) and surface InvalidOperationException.
@@ -142,17 +142,17 @@ namespace PrireLix {
       // FileShare.None holds the journal open exclusively, so writing the intent fails with
       // IOException. The delete callback must not have run by then. The lock is released before
       // Finish below.
-      journal=RunJournal.Start(store,item()); var deleted=false; bool blocked=false; using(var lock2=File.Open(Directory.GetFiles(store.JournalDir,"*.wal").Single(),FileMode.Open,FileAccess.Read,FileShare.None)) try { Retention.Apply(new Entry(),new[]{new RetentionFile("blocked",confirmed.Stamp,1,()=>deleted=true)},true,DateTime.UtcNow.AddDays(-30),new RunResult { Journal=journal },()=>false); } catch(IOException){ blocked=true; } Expect(blocked && !deleted,"Unavailable journal prevents the delete callback",log);
+      journal=RunJournal.Start(store,item()); var deleted=false; bool blocked=false; using(File.Open(Directory.GetFiles(store.JournalDir,"*.wal").Single(),FileMode.Open,FileAccess.Read,FileShare.None)) try { Retention.Apply(new Entry(),new[]{new RetentionFile("blocked",confirmed.Stamp,1,()=>deleted=true)},true,DateTime.UtcNow.AddDays(-30),new RunResult { Journal=journal },()=>false); } catch(IOException){ blocked=true; } Expect(blocked && !deleted,"Unavailable journal prevents the delete callback",log);
       journal.Finish();
       // Simulate a restart with an unfinished journal while the history storage cannot be written.
       journal=RunJournal.Start(store,item()); journal.Intent(confirmed); store.Change(s=>s.Entries.Single().Running=true);
       // Replacing the History directory with a plain file of the same name makes history writes
       // fail.
-      var history2=Path.Combine(dir,"History"); Directory.Move(history2,history2+"-saved"); File.WriteAllText(history2,"fixture");
+      var historyDir=Path.Combine(dir,"History"); Directory.Move(historyDir,historyDir+"-saved"); File.WriteAllText(historyDir,"fixture");
       bool ioProtected=false; try { new Worker(store,null).Recover(); } catch(IOException){ ioProtected=true; }
       // Keeping the WAL and the Running flag lets a later Recover retry the same run.
       Expect(ioProtected && Directory.GetFiles(store.JournalDir,"*.wal").Length==1 && store.Read().Entries.Single().Running,"History write failure preserves journal and unfinished state",log);
-      File.Delete(history2); Directory.Move(history2+"-saved",history2); new Worker(store,null).Recover();
+      File.Delete(historyDir); Directory.Move(historyDir+"-saved",historyDir); new Worker(store,null).Recover();
       // The intent for confirmed was never confirmed in this journal, so the location ends paused.
       Expect(!store.Read().Entries.Single().Running && store.Read().Entries.Single().Paused && !Directory.GetFiles(store.JournalDir,"*.wal").Any(),"Recovery succeeds after storage is writable again",log);
     }
@@ -176,7 +176,7 @@ namespace PrireLix {
         Expect(entry.LastRun!=0 && entry.Eligible==1 && entry.Deleted==0 && File.Exists(old),"Manual preview inventories one expired file and preserves it",log);
         // Latest must equal fresh.cfg's write time, the newest top-level file, compared to the
         // tick.
-        long expectedLatest=entry.Latest; DateTime expectedLatestWrite=File.GetLastWriteTimeUtc(fresh); Expect(expectedLatest==expectedLatestWrite.Ticks,"Last backup reports the latest file modification time",log);
+        Expect(entry.Latest==File.GetLastWriteTimeUtc(fresh).Ticks,"Last backup reports the latest file modification time",log);
         entry.Live=true; db.Save(entry); entry=db.Read().Entries.Single(); db.Queue(entry,false); worker.Tick(now,()=>false); entry=db.Read().Entries.Single(); if(entry.Message.StartsWith("Error:")) throw new IOException(entry.Message);
         Expect(entry.Message.StartsWith("Deletion run. 1 deleted") && entry.PreviewBytes<0,"Live run replaces the previous preview result and clears its estimate",log);
         Expect(entry.Deleted==1 && !File.Exists(old) && File.Exists(fresh) && File.Exists(boundary) && File.Exists(nestedFile),"Exact file deletion preserves recent, boundary and nested files",log);
@@ -270,9 +270,9 @@ namespace PrireLix {
           // import can be shown to turn deletion off.
           var exported=db.Read(); exported.OnlineKey="secret-marker"; exported.Entries.Single().Live=true; exported.Entries.Single().Override=new Login { Account="secret-marker" };
           LaunchSupport.Export(exported,policy); Expect(!Encoding.UTF8.GetString(policy.ToArray()).Contains("secret-marker"),"Portable policies omit credentials and keys",log);
-          var restoredDir=new Store(Directory.CreateDirectory(Path.Combine(temp,"import")).FullName); policy.Position=0; LaunchSupport.Import(restoredDir,policy);
-          var restored=restoredDir.Read().Entries.Single(); Expect(restored.Paused && !restored.Live && restored.Override==null,"Restored policy starts paused without deletion",log);
-          bool imported=false; try { restoredDir.Queue(restored,true); } catch(InvalidOperationException){ imported=true; }
+          var restoredStore=new Store(Directory.CreateDirectory(Path.Combine(temp,"import")).FullName); policy.Position=0; LaunchSupport.Import(restoredStore,policy);
+          var restored=restoredStore.Read().Entries.Single(); Expect(restored.Paused && !restored.Live && restored.Override==null,"Restored policy starts paused without deletion",log);
+          bool imported=false; try { restoredStore.Queue(restored,true); } catch(InvalidOperationException){ imported=true; }
           Expect(imported,"Imported destination cannot receive inherited credentials through a queued preview before review",log);
           Expect(LaunchSupport.Probe(restored,new Login())>0 && File.Exists(fresh),"Connection probe reads temporary storage without deletion",log);
         }

@@ -24,7 +24,7 @@ namespace PrireLix {
    options.Timeout = TimeSpan.FromSeconds(20);
    if (entry.Protocol == "SFTP") options.SshHostKeyFingerprint = entry.HostKey;
    dynamic session = Activator.CreateInstance(asm.GetType("WinSCP.Session", true));
-   using (IDisposable disposable = (IDisposable)session) {
+   using ((IDisposable)session) {
     session.ExecutablePath = Path.Combine(AdapterDir, "WinSCP.exe");
     session.Timeout = TimeSpan.FromSeconds(35);
     session.Open(options);
